@@ -16,8 +16,9 @@ namespace TalreVio
 {
     public partial class MainWindow : Window
     {
-        private readonly string _apiUrl = "https://launcher-server.example/launcher_api.php";
-        private readonly string _zipUrl = "https://launcher-server.example/clientelaucher/client.zip";
+        private static readonly string _servidorUrl = Environment.GetEnvironmentVariable("LAUNCHER_SERVER") ?? "https://launcher-server.example/";
+        private readonly string _apiUrl = _servidorUrl + "launcher_api.php";
+        private readonly string _zipUrl = _servidorUrl + "clientelaucher/client.zip";
         private readonly string _gameFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PKB");
         private readonly string _versionFile;
 

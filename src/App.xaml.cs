@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TalreVio
+{
+    public partial class App : Application
+    {
+    }
+}
