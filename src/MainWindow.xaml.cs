@@ -65,7 +65,7 @@ namespace TalreVio
                         string changelogRaw = data.Changelog ?? "";
                         TxtChangelog.Text = LimparHtml(changelogRaw).Replace("\\n", "\n");
 
-                        _listaDeNoticias = data.News;
+                        _listaDeNoticias = data.News ?? new List<NoticiaItem>();
                         if (_listaDeNoticias.Count > 0)
                         {
                             ExibirNoticia(0);
@@ -117,6 +117,7 @@ namespace TalreVio
             TxtTituloNoticia.Text = WebUtility.HtmlDecode(item.Titulo);
             TxtCorpoNoticia.Text = LimparHtml(item.Conteudo);
 
+            ImgNoticia.Source = null;
             if (!string.IsNullOrEmpty(item.Imagem))
             {
                 try { ImgNoticia.Source = new BitmapImage(new Uri(item.Imagem)); } catch { }
@@ -137,6 +138,7 @@ namespace TalreVio
                 {
                     using (var response = await client.GetAsync(_zipUrl, HttpCompletionOption.ResponseHeadersRead))
                     {
+                        response.EnsureSuccessStatusCode();
                         var totalBytes = response.Content.Headers.ContentLength ?? -1L;
                         using (var fileStream = new FileStream(zipPath, FileMode.Create))
                         {
@@ -175,8 +177,11 @@ namespace TalreVio
 
                                 await Task.Run(() =>
                                 {
+                                    string pastaTemp = _gameFolder + "_temp";
+                                    if (Directory.Exists(pastaTemp)) Directory.Delete(pastaTemp, true);
+                                    System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, pastaTemp);
                                     if (Directory.Exists(_gameFolder)) Directory.Delete(_gameFolder, true);
-                                    System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, _gameFolder);
+                                    Directory.Move(pastaTemp, _gameFolder);
                                 });
 
                                 File.WriteAllText(_versionFile, novaV);
