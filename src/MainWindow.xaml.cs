@@ -147,7 +147,7 @@ namespace TalreVio
                                 var buffer = new byte[8192];
                                 long totalRead = 0;
                                 int bytesRead;
-                                var stopwatch = DateTime.Now;
+                                var startTime = DateTime.Now;
 
                                 while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                                 {
@@ -159,7 +159,7 @@ namespace TalreVio
                                         double percent = (double)totalRead / totalBytes * 100;
                                         BarraCarregamento.Value = percent;
 
-                                        var elapsed = DateTime.Now - stopwatch;
+                                        var elapsed = DateTime.Now - startTime;
                                         if (elapsed.TotalSeconds > 0)
                                         {
                                             double speed = totalRead / elapsed.TotalSeconds;
