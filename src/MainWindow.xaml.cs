@@ -124,7 +124,7 @@ namespace TalreVio
             }
 
             var fadeIn = (System.Windows.Media.Animation.Storyboard)FindResource("FadeInAnimation");
-            fadeIn.Begin((FrameworkElement)ContainerNoticia);
+            fadeIn.Begin(ContainerNoticia);
         }
 
         private async Task BaixarEExtrairClient(string novaV)
